@@ -89,7 +89,7 @@ internal abstract class JsonAgent : Agent
         foreach (var file in found)
         {
             Ui.Ok($"{file}");
-            ConfigProbe.ReportEntry(file.Path, ServersKey, present: null);
+            ConfigProbe.ReportEntry(file.Path, ServersKey);
         }
     }
 

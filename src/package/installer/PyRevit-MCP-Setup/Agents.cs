@@ -90,10 +90,10 @@ sealed class ClaudeAgent : Agent
         // The CLI declined, so fall back to writing the Claude Code config file
         Ui.Info($"the claude CLI declined: {output}");
 
-        var fallback = targets.Where(t => t.Kind == ClaudeKind.Code).ToList();
+        var fallback = targets.Where(t => t.Kind == ClaudeKind.CodeJson).ToList();
         if (fallback.Count == 0)
         {
-            fallback = new List<ClaudeConfigFile> { new(ConfigLocator.CodeDefault, ClaudeKind.Code, "default") };
+            fallback = new List<ClaudeConfigFile> { new(ConfigLocator.CodeDefault, ClaudeKind.CodeJson, "default") };
         }
 
         foreach (var target in fallback)
@@ -215,13 +215,13 @@ sealed class ClaudeAgent : Agent
     private List<ClaudeConfigFile> FileTargets(Options options)
     {
         var targets = Targets(options);
-        return _useCli ? targets.Where(t => t.Kind != ClaudeKind.Code).ToList() : targets;
+        return _useCli ? targets.Where(t => t.Kind != ClaudeKind.CodeJson).ToList() : targets;
     }
 
     private static List<ClaudeConfigFile> Resolve(Options options)
     {
         ClaudeConfigFile Default(ClaudeKind kind)
-            => kind == ClaudeKind.Code
+            => kind == ClaudeKind.CodeJson
                 ? new ClaudeConfigFile(ConfigLocator.CodeDefault, kind, "default")
                 : new ClaudeConfigFile(ConfigLocator.DesktopDefault, kind, "default");
 
@@ -229,15 +229,15 @@ sealed class ClaudeAgent : Agent
         {
             var path = Path.GetFullPath(options.ConfigPath);
             var kind = Path.GetFileName(path).Equals(".claude.json", StringComparison.OrdinalIgnoreCase)
-                ? ClaudeKind.Code : ClaudeKind.Desktop;
+                ? ClaudeKind.CodeJson : ClaudeKind.DesktopJson;
             return [new ClaudeConfigFile(path, kind, "--config")];
         }
 
         var discovered = ConfigLocator.Discover(follow: true);
         var matching = options.Target switch
         {
-            "desktop" => discovered.Where(f => f.Kind == ClaudeKind.Desktop).ToList(),
-            "code" => discovered.Where(f => f.Kind == ClaudeKind.Code).ToList(),
+            "desktop" => discovered.Where(f => f.Kind == ClaudeKind.DesktopJson).ToList(),
+            "code" => discovered.Where(f => f.Kind == ClaudeKind.CodeJson).ToList(),
             _ => discovered,
         };
 
@@ -248,9 +248,9 @@ sealed class ClaudeAgent : Agent
 
         return options.Target switch
         {
-            "code" => new List<ClaudeConfigFile> { Default(ClaudeKind.Code) },
-            "both" => new List<ClaudeConfigFile> { Default(ClaudeKind.Desktop), Default(ClaudeKind.Code) },
-            _ => new List<ClaudeConfigFile> { Default(ClaudeKind.Desktop) },
+            "code" => new List<ClaudeConfigFile> { Default(ClaudeKind.CodeJson) },
+            "both" => new List<ClaudeConfigFile> { Default(ClaudeKind.DesktopJson), Default(ClaudeKind.CodeJson) },
+            _ => new List<ClaudeConfigFile> { Default(ClaudeKind.DesktopJson) },
         };
     }
 }
