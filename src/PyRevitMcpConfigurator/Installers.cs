@@ -26,24 +26,17 @@ internal static class UvInstaller
     public static bool Install(out string? version, out string? error)
     {
         version = null;
-        error = null;
-        if (!Shell.TryRun("powershell", ["-ExecutionPolicy", "ByPass", "-c", "irm https://astral.sh/uv/install.ps1 | iex"],
-                out int code, out string output, timeoutMs: 300000))
+        if (!Shell.Succeeds("powershell", ["-ExecutionPolicy", "ByPass", "-c", "irm https://astral.sh/uv/install.ps1 | iex"],
+                300000, out _, out error))
         {
-            error = "could not run powershell.";
             return false;
         }
-        if (code != 0)
+        if (IsInstalled(out version))
         {
-            error = Shell.Lines(output).FirstOrDefault() ?? $"the script exited with {code}.";
-            return false;
+            return true;
         }
-        if (!IsInstalled(out version))
-        {
-            error = "the script ran, but uv is still not found.";
-            return false;
-        }
-        return true;
+        error = "the script ran, but uv is still not found.";
+        return false;
     }
 }
 
@@ -52,22 +45,12 @@ internal static class PythonInstaller
 {
     public const string ManualHint = "To do it by hand:  uv python install --reinstall 3.14";
 
+    /// <summary>On success <paramref name="detail"/> is what uv reported last.</summary>
     public static bool Reinstall(out string detail, out string? error)
     {
-        detail = "";
-        error = null;
-        if (!Shell.TryRun("uv", ["python", "install", "--reinstall", "3.14"], out int code, out string output, timeoutMs: 600000))
-        {
-            error = "uv did not finish.";
-            return false;
-        }
-        if (code != 0)
-        {
-            error = Shell.Lines(output).FirstOrDefault() ?? $"uv exited with {code}.";
-            return false;
-        }
+        bool reinstalled = Shell.Succeeds("uv", ["python", "install", "--reinstall", "3.14"], 600000, out string output, out error);
         detail = Shell.Lines(output).LastOrDefault() ?? "done";
-        return true;
+        return reinstalled;
     }
 }
 
@@ -77,21 +60,8 @@ internal static class Winget
     public static bool IsAvailable => Shell.Exists("winget", out _, "--version");
 
     public static bool Install(string id, out string? error)
-    {
-        error = null;
-        if (!Shell.TryRun("winget", ["install", "--id", id, "-e", "--accept-source-agreements", "--accept-package-agreements"],
-                out int code, out string output, timeoutMs: 900000))
-        {
-            error = "winget did not finish.";
-            return false;
-        }
-        if (code != 0)
-        {
-            error = Shell.Lines(output).FirstOrDefault() ?? $"winget exited with {code}.";
-            return false;
-        }
-        return true;
-    }
+        => Shell.Succeeds("winget", ["install", "--id", id, "-e", "--accept-source-agreements", "--accept-package-agreements"],
+            900000, out _, out error);
 }
 
 /// <summary>The mcp-server-for-revit-python extension, cloned and updated with git.</summary>
@@ -106,25 +76,17 @@ internal static class ExtensionInstaller
 
     public static bool Clone(string targetDir, out string? mainPy, out string? error)
     {
-        mainPy = null;
-        error = null;
-        if (!Shell.TryRun("git", ["clone", RepositoryUrl, targetDir], out int code, out string output, timeoutMs: 600000))
-        {
-            error = "git clone did not finish.";
-            return false;
-        }
-        if (code != 0)
-        {
-            error = Shell.Lines(output).FirstOrDefault() ?? $"git exited with {code}.";
-            return false;
-        }
         mainPy = Path.Combine(targetDir, "main.py");
-        if (!File.Exists(mainPy))
+        if (!Shell.Succeeds("git", ["clone", RepositoryUrl, targetDir], 600000, out _, out error))
         {
-            error = "the clone has no main.py at " + mainPy;
             return false;
         }
-        return true;
+        if (File.Exists(mainPy))
+        {
+            return true;
+        }
+        error = "the clone has no main.py at " + mainPy;
+        return false;
     }
 
     /// <summary><c>git pull --ff-only</c> in the extension; false with the reason when it can't.</summary>
@@ -135,12 +97,8 @@ internal static class ExtensionInstaller
             note = extensionDir + " is not a git checkout.";
             return false;
         }
-        if (!Shell.TryRun("git", ["-C", extensionDir, "pull", "--ff-only"], out int code, out string output, timeoutMs: 300000))
-        {
-            note = "git pull did not finish.";
-            return false;
-        }
-        note = Shell.Lines(output).FirstOrDefault() ?? $"git exited with {code}.";
-        return code == 0;
+        bool updated = Shell.Succeeds("git", ["-C", extensionDir, "pull", "--ff-only"], 300000, out string output, out note);
+        note ??= Shell.Lines(output).FirstOrDefault();
+        return updated;
     }
 }

@@ -17,6 +17,24 @@ internal static class Shell
         return true;
     }
 
+    /// <summary>
+    /// Runs a program that should exit 0; when it can't be run, runs too long or fails,
+    /// <paramref name="error"/> says so, with its first line of output where it printed one.
+    /// </summary>
+    public static bool Succeeds(string file, string[] args, int timeoutMs, out string output, out string? error)
+    {
+        error = null;
+        if (!TryRun(file, args, out int code, out output, timeoutMs))
+        {
+            error = file + " could not be run, or did not finish.";
+        }
+        else if (code != 0)
+        {
+            error = Lines(output).FirstOrDefault() ?? $"{file} exited with {code}.";
+        }
+        return error is null;
+    }
+
     /// <summary>The non-empty lines of a program's output, trimmed.</summary>
     public static IEnumerable<string> Lines(string output)
         => output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0);
