@@ -290,12 +290,13 @@ public class JobTests
         box.Write(".gemini/settings.json", "{ \"mcpServers\": { \"github\": {} } }");
         var before = Directory.GetFileSystemEntries(box.Home, "*", SearchOption.AllDirectories);
 
-        var (code, output) = box.Run("", "--where", "--agents", "codex,gemini,qwen");
+        var (code, output) = box.Run("", "--where", "--agents", "codex,gemini,qwen,claude");
         Assert.Equal(0, code);
         Assert.Contains(box.At(".codex/config.toml") + "  (~/.codex)\n  [i] already has a pyRevit MCP entry", output);
         Assert.Contains(box.At(".gemini/settings.json") + "  (~/.gemini)\n  [i] has a mcpServers node, no pyRevit entry", output);
         Assert.Contains("the default path would be " + box.At(".qwen/settings.json"), output);
-        Assert.DoesNotContain("Claude", output);
+        Assert.Contains("the default Claude Desktop path would be " + box.At(".config/Claude/claude_desktop_config.json"), output);
+        Assert.DoesNotContain("OpenCode", output);
         Assert.Equal(before, Directory.GetFileSystemEntries(box.Home, "*", SearchOption.AllDirectories));
     }
 

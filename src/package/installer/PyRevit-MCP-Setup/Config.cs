@@ -17,9 +17,9 @@ static class ConfigProbe
 {
     public static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
-    public static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    public static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
-    public static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+    public static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
     /// <summary>
     /// Drops duplicates (the same file reached via two candidates), then keeps
