@@ -10,13 +10,20 @@ internal sealed record ConfigResult(string Action, List<string> Removed, string?
         => (dryRun ? "would " : "") + (existed ? (dryRun ? "update" : "updated") : (dryRun ? "add" : "added"));
 }
 
-/// <summary>The timestamped copy kept beside a file before it is rewritten.</summary>
+/// <summary>Rewrites a config file, keeping a timestamped copy of what was there beside it.</summary>
 internal static class FileBackup
 {
-    public static string Make(string path)
+    /// <summary>Writes <paramref name="text"/>, after the .bak when asked and the file exists; returns the .bak's path.</summary>
+    public static string? Write(string path, string text, bool backup)
     {
-        string backup = $"{path}.{DateTime.Now:yyyyMMdd-HHmmss}.bak";
-        File.Copy(path, backup, overwrite: true);
-        return backup;
+        string? backupPath = null;
+        if (backup && File.Exists(path))
+        {
+            backupPath = $"{path}.{DateTime.Now:yyyyMMdd-HHmmss}.bak";
+            File.Copy(path, backupPath, overwrite: true);
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        File.WriteAllText(path, text);
+        return backupPath;
     }
 }

@@ -89,11 +89,7 @@ internal static class RoutesConfig
 
         if (changes.Count > 0 && !dryRun)
         {
-            if (backup)
-            {
-                backupPath = FileBackup.Make(configIni);
-            }
-            File.WriteAllText(configIni, string.Join(newline, lines) + newline);
+            backupPath = FileBackup.Write(configIni, string.Join(newline, lines) + newline, backup);
         }
         return changes;
     }

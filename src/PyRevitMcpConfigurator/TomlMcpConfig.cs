@@ -65,16 +65,7 @@ internal static class TomlMcpConfig
             result.AddRange(ours);
         }
 
-        string? backupPath = null;
-        if (!dryRun)
-        {
-            if (exists && backup)
-            {
-                backupPath = FileBackup.Make(path);
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-            File.WriteAllText(path, string.Join(newline, result) + newline);
-        }
+        string? backupPath = dryRun ? null : FileBackup.Write(path, string.Join(newline, result) + newline, backup);
         return new ConfigResult(ConfigResult.ActionFor(replacing, dryRun), removed, backupPath);
     }
 
