@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace PyRevitMcpConfigurator;
@@ -27,7 +25,7 @@ sealed class ClaudeAgent : Agent
 
         if (found.Count > 0)
         {
-            var kinds = string.Join(" + ", found.Select(f => f.Kind).Distinct().OrderBy(k => k).Select(k => k.ToString().ToLowerInvariant()).ToList());
+            var kinds = string.Join(" + ", found.Select(f => f.Kind).Distinct().OrderBy(k => k).Select(k => k.ToString().ToLowerInvariant()));
             return new AgentDetection(true, $"{kinds}, {found.Count} config{(found.Count == 1 ? "" : "s")} found");
         }
 
@@ -36,7 +34,7 @@ sealed class ClaudeAgent : Agent
             return new AgentDetection(false, "not detected");
         }
 
-        return new AgentDetection(true, $"claude CLI on PATH, no config written yet");
+        return new AgentDetection(true, "claude CLI on PATH, no config written yet");
     }
 
     public override IReadOnlyList<string> Plan(Options options)
@@ -51,7 +49,7 @@ sealed class ClaudeAgent : Agent
 
         if (_useCli)
         {
-            plan.Add($"Claude Code, via `claude mcp add-json ... -s user` (no path guessing)");
+            plan.Add("Claude Code, via `claude mcp add-json ... -s user` (no path guessing)");
         }
 
         if (targets.Count == 0)
@@ -196,7 +194,6 @@ sealed class ClaudeAgent : Agent
         Ui.Ok($"{result.Action} \"{ServerName}\" in {path}");
     }
 
-    /// <param name="options"></param>
     private List<ClaudeConfigFile> Targets(Options options)
     {
         if (_targets != null)
@@ -211,7 +208,6 @@ sealed class ClaudeAgent : Agent
     }
 
     /// <summary>The files this run writes, after any CLI handling is accounted for.</summary>
-    /// <param name="options"></param>
     private List<ClaudeConfigFile> FileTargets(Options options)
     {
         var targets = Targets(options);
@@ -279,20 +275,19 @@ sealed class CodexAgent : Agent
         {
             var overridden = Environment.GetEnvironmentVariable("CODEX_HOME");
             return string.IsNullOrWhiteSpace(overridden)
-                ? System.IO.Path.Combine(ConfigProbe.Home, ".codex")
-                : System.IO.Path.GetFullPath(overridden);
+                ? Path.Combine(ConfigProbe.Home, ".codex")
+                : Path.GetFullPath(overridden);
         }
     }
 
     /// <summary>What this run writes where no config existed yet.</summary>
-    private static string DefaultPath => System.IO.Path.Combine(CodexHome, "config.toml");
+    private static string DefaultPath => Path.Combine(CodexHome, "config.toml");
 
     /// <summary>The single config.toml Codex reads, labelled by where its root came from.</summary>
     private static IEnumerable<(string Path, string Source)> Candidates()
     {
-        var path = DefaultPath;
         var overridden = Environment.GetEnvironmentVariable("CODEX_HOME");
-        yield return (path, string.IsNullOrEmpty(overridden) ? "~/.codex" : "CODEX_HOME");
+        yield return (DefaultPath, string.IsNullOrEmpty(overridden) ? "~/.codex" : "CODEX_HOME");
     }
 
     // --- Agent --------------------------------------------------------------
@@ -407,7 +402,6 @@ sealed class CodexAgent : Agent
         Ui.Ok($"{result.Action} \"{ServerName}\" in {path}");
     }
 
-    /// <param name="options"></param>
     private List<AgentConfigFile> Targets(Options options)
     {
         if (_targets != null)
@@ -417,7 +411,7 @@ sealed class CodexAgent : Agent
 
         if (options.ConfigPath != null)
         {
-            return _targets = [new AgentConfigFile(System.IO.Path.GetFullPath(options.ConfigPath), "--config")];
+            return _targets = [new AgentConfigFile(Path.GetFullPath(options.ConfigPath), "--config")];
         }
 
         var found = ConfigProbe.Existing(Candidates());
@@ -445,7 +439,7 @@ sealed class GeminiAgent : JsonAgent
     // --- Target-shaped hooks -----------------------------------------------
 
     protected override string DefaultPath
-        => System.IO.Path.Combine(ConfigProbe.Home, ".gemini", "settings.json");
+        => Path.Combine(ConfigProbe.Home, ".gemini", "settings.json");
 
     /// <summary>Gemini CLI keeps one settings.json under ~/.gemini.</summary>
     protected override IEnumerable<(string Path, string Source)> Candidates()
@@ -481,11 +475,11 @@ sealed class AntigravityAgent : JsonAgent
 
     protected override IReadOnlyList<string> NodePath { get; } = new[] { "mcpServers" };
 
-    private static string GeminiHome => System.IO.Path.Combine(ConfigProbe.Home, ".gemini");
+    private static string GeminiHome => Path.Combine(ConfigProbe.Home, ".gemini");
 
     /// <summary>The dedicated file Antigravity reads.</summary>
     protected override string DefaultPath
-        => System.IO.Path.Combine(GeminiHome, "config", "mcp_config.json");
+        => Path.Combine(GeminiHome, "config", "mcp_config.json");
 
     protected override IEnumerable<(string Path, string Source)> Candidates()
     {
@@ -504,7 +498,7 @@ sealed class AntigravityAgent : JsonAgent
     // --- detection ---------------------------------------------------------
 
     public override AgentDetection Detect() => DetectByPathAndConfig("antigravity",
-        System.IO.Path.Combine(GeminiHome, "antigravity"),
-        System.IO.Path.Combine(ConfigProbe.Home, ".antigravity"),
-        System.IO.Path.Combine(ConfigProbe.LocalAppData, "Programs", "Antigravity"));
+        Path.Combine(GeminiHome, "antigravity"),
+        Path.Combine(ConfigProbe.Home, ".antigravity"),
+        Path.Combine(ConfigProbe.LocalAppData, "Programs", "Antigravity"));
 }

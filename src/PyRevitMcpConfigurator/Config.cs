@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace PyRevitMcpConfigurator;
 
 /// <summary>
@@ -41,7 +39,7 @@ static class ConfigProbe
             string full;
             try
             {
-                full = System.IO.Path.GetFullPath(path);
+                full = Path.GetFullPath(path);
             }
             catch
             {

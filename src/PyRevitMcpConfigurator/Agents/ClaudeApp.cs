@@ -52,7 +52,7 @@ internal static class ClaudeApp
                     process.Kill();
                 process.WaitForExit(10000);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 error = $"Could not close Claude Desktop: {ex.Message}";
                 return false;
@@ -80,21 +80,21 @@ internal static class ClaudeApp
             Process.Start(new ProcessStartInfo { FileName = perUserExe, UseShellExecute = true });
             return true;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             error = $"Could not start Claude Desktop again: {ex.Message}";
             return false;
         }
     }
 
-    private static bool IsStoreBuild(string path) => path.Contains(StoreMarker, System.StringComparison.OrdinalIgnoreCase);
+    private static bool IsStoreBuild(string path) => path.Contains(StoreMarker, StringComparison.OrdinalIgnoreCase);
 
     private static string? PerUserExecutable
     {
         get
         {
-            var installRoot = Path.Combine(System.Environment.GetFolderPath(
-                System.Environment.SpecialFolder.LocalApplicationData), "AnthropicClaude");
+            var installRoot = Path.Combine(Environment.GetFolderPath(
+                Environment.SpecialFolder.LocalApplicationData), "AnthropicClaude");
             if (!Directory.Exists(installRoot)) return null;
             // Electron's app folders (app-X.Y.Z) and the claude.exe next to them.
             return Directory.EnumerateDirectories(installRoot, "app-*")
@@ -117,7 +117,7 @@ internal static class ClaudeApp
             if (exclude.Contains(process.Id)) continue;
             var path = PathOf(process);
             if (path is null) continue;                   // cannot verify - never kill on a guess
-            if (path.Contains(PerUserMarker, System.StringComparison.OrdinalIgnoreCase) || IsStoreBuild(path))
+            if (path.Contains(PerUserMarker, StringComparison.OrdinalIgnoreCase) || IsStoreBuild(path))
                 found.Add(process);
         }
         return found;
@@ -133,12 +133,11 @@ internal static class ClaudeApp
     {
         IEnumerable<int> ids =
         [
-            System.Environment.ProcessId,                                                   // us
-            ..(int.TryParse(System.Environment.GetEnvironmentVariable("CLAUDE_PID"), out var p) ? new[] { p } : []),
+            Environment.ProcessId, // us
+            ..(int.TryParse(Environment.GetEnvironmentVariable("CLAUDE_PID"), out var p) ? new[] { p } : []),
         ];
 
-        var set = new HashSet<int>(ids);
-        return set;
+        return new HashSet<int>(ids);
     }
 
     private static string? PathOf(Process process)

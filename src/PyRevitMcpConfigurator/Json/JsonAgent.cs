@@ -27,7 +27,7 @@ internal abstract class JsonAgent : Agent
 
         if (options.ConfigPath is not null)
         {
-            _targets = new() { new(System.IO.Path.GetFullPath(options.ConfigPath), "--config") };
+            _targets = new() { new(Path.GetFullPath(options.ConfigPath), "--config") };
             return _targets;
         }
 
@@ -104,7 +104,7 @@ internal abstract class JsonAgent : Agent
             backup: backup,
             seed: Seed);
         foreach (var removed in result.Removed)
-            Ui.Info($"removed stale server \"{removed}\" from {System.IO.Path.GetFileName(path)}");
+            Ui.Info($"removed stale server \"{removed}\" from {Path.GetFileName(path)}");
         if (result.BackupPath is not null) Ui.Info($"backup: {result.BackupPath}");
         Ui.Ok($"{result.Action} \"{ServerName}\" in {path}");
     }
